@@ -1,3 +1,4 @@
+using CompT = StmParser.ComprT;
 using System;
 using System.Collections.Generic;
 using System.Linq;
