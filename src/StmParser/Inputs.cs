@@ -140,7 +140,7 @@ namespace StmParser
 			else
 			{
 				string file = i < 0 ? lbl : lbl.Substring(0, i);
-				key = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ec.curr.fname), file)) + (i < 0 ? "#" : lbl.Substring(i));
+				key = Script.PathFrom(ec.curr.fname, file) + (i < 0 ? "#" : lbl.Substring(i));
 			}
 			StmBlock ret;
 			if (!ec.scr.sbs.TryGetValue(key, out ret))

@@ -79,10 +79,18 @@ namespace StmParser
 			{
 				var bls = sbs.Values.ToArray();
 				for (; done < bls.Length; done++)
-					foreach (var stm in bls[done].stms.OfType<IFileRefStm>().ToArray())
+					foreach (var stm in bls[done].stms.OfType<IFileRefStm>())
 						foreach (var r in stm.GetRefs())
-							lfr.Load(bls[done], Path.GetFullPath(Path.Combine(Path.GetDirectoryName(bls[done].fname), (string)r.Calc(null, null))));
+							lfr.Load(bls[done], PathFrom(bls[done].fname, (string)r.Calc(null, null)));
 			}
+		}
+
+		/// <summary>
+		/// The full path of rel, taken relative to the directory of the file fname.
+		/// </summary>
+		internal static string PathFrom(string fname, string rel)
+		{
+			return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fname), rel));
 		}
 
 		/// <summary>
@@ -137,7 +145,7 @@ namespace StmParser
 			{
 				string file = br.ReadString();
 				bls[i] = new StmBlock(this);
-				bls[i].fname = file == "" ? fn : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fn), file));
+				bls[i].fname = file == "" ? fn : PathFrom(fn, file);
 				lfr.LoadedFiles.Add(bls[i].fname);
 				sbs.Add(bls[i].fname + br.ReadString(), bls[i]);
 			}
