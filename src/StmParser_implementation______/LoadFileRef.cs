@@ -26,12 +26,12 @@ namespace StmParser_implementation______
 		}
 
 		/// <summary>
-		/// Each path loads at most once per LoadedFiles set, which also stops mutual references
-		/// from recursing forever.
+		/// Each file loads at most once per LoadedFiles set, however its path is written, which also
+		/// stops mutual references from recursing forever.
 		/// </summary>
 		public void Load(StmBlock tl, string fl)
 		{
-			if (!LoadedFiles.Add(fl)) return;
+			if (!LoadedFiles.Add(Path.GetFullPath(fl))) return;
 			FileInfo ff = new FileInfo(fl);
 			if (!ff.Exists) throw new RefFileNotFound(tl, ff.FullName);
 			var fn = ff.FullName;
@@ -47,8 +47,8 @@ namespace StmParser_implementation______
 				// Rewinds to just after the marker, since the StreamReader may have buffered more.
 				// The offset assumes the marker takes one byte per character.
 				fs.Position = header.Length;
-				BinaryReader br = new BinaryReader(fs);
-				scr.Load(fn, br);
+				using (BinaryReader br = new BinaryReader(fs))
+					scr.Load(fn, br);
 			}
 			else
 			{

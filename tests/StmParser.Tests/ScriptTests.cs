@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 
 using StmParser;
+using StmParser_implementation______;
 using Xunit;
 
 namespace StmParser.Tests
@@ -101,6 +102,11 @@ namespace StmParser.Tests
 		{
 			Write("sub/lib.txt", "#f", "Output \"lib\"", "Call \"#g\"", "Return", "#g", "Output \"g\"");
 			Assert.Equal(new[] { "lib", "g", "back" }, Run("!FRef=sub/lib.txt", "Call \"sub/lib.txt#f\"", "Output \"back\""));
+			var scr = new Script(Write("main.txt", "Call \"sub/lib.txt#f\"", "Output \"back\""));
+			var lfr = new LoadFileRef { scr = scr, LoadedFiles = new HashSet<string>() };
+			lfr.Load(null, Path.Combine(dir, "sub", "lib.txt"));
+			lfr.Load(null, Path.Combine(dir, "sub", "..", "sub", "lib.txt"));
+			Assert.Equal(new[] { "lib", "g", "back" }, Run(scr));
 		}
 
 		[Fact]
