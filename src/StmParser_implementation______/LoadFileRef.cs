@@ -31,8 +31,8 @@ namespace StmParser_implementation______
 		/// </summary>
 		public void Load(StmBlock tl, string fl)
 		{
-			if (!LoadedFiles.Add(Path.GetFullPath(fl))) return;
 			FileInfo ff = new FileInfo(fl);
+			if (!LoadedFiles.Add(ff.FullName)) return;
 			if (!ff.Exists) throw new RefFileNotFound(tl, ff.FullName);
 			var fn = ff.FullName;
 			FileStream fs = ff.OpenRead();
