@@ -1,4 +1,3 @@
-using CompT = StmParser.ComprT;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -292,13 +291,13 @@ namespace StmParser
 	{
 #pragma warning disable 649
 		public OptExprWrapper e1, e2;
-		public CompT compr;
+		public ComprT compr;
 		public StmBlockRef CalledBlock1, CalledBlock2;
 #pragma warning restore 649
 
-		public const CompT equ = CompT.equ,
-			less = CompT.less,
-			more = CompT.more;
+		public const ComprT equ = ComprT.equ,
+			less = ComprT.less,
+			more = ComprT.more;
 
 		protected internal OperCallIf() : base() { }
 
@@ -336,13 +335,13 @@ namespace StmParser
 			switch (par[2][0])
 			{
 				case '=':
-					compr = CompT.equ;
+					compr = ComprT.equ;
 					break;
 				case '<':
-					compr = CompT.less;
+					compr = ComprT.less;
 					break;
 				case '>':
-					compr = CompT.more;
+					compr = ComprT.more;
 					break;
 				default:
 					throw new InvalidCompNameException(sb.scr, par[2]);
@@ -360,13 +359,13 @@ namespace StmParser
 			{
 				switch (compr)
 				{
-					case CompT.equ:
+					case ComprT.equ:
 						ret = (double)o1 == (double)o2;
 						break;
-					case CompT.less:
+					case ComprT.less:
 						ret = (double)o1 < (double)o2;
 						break;
-					case CompT.more:
+					case ComprT.more:
 						ret = (double)o1 > (double)o2;
 						break;
 				}
@@ -375,13 +374,13 @@ namespace StmParser
 			{
 				switch (compr)
 				{
-					case CompT.equ:
+					case ComprT.equ:
 						ret = StmBase.ObjToStr(o1) == StmBase.ObjToStr(o2);
 						break;
-					case CompT.less:
+					case ComprT.less:
 						ret = PABCSystem.PABCSystem.abs(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2));
 						break;
-					case CompT.more:
+					case ComprT.more:
 						ret = PABCSystem.PABCSystem.abt(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2));
 						break;
 				}
@@ -410,9 +409,9 @@ namespace StmParser
 			int ncind;
 			switch (cpr)
 			{
-				case 1: osb.compr = CompT.equ; break;
-				case 2: osb.compr = CompT.less; break;
-				case 3: osb.compr = CompT.more; break;
+				case 1: osb.compr = ComprT.equ; break;
+				case 2: osb.compr = ComprT.less; break;
+				case 3: osb.compr = ComprT.more; break;
 				default: throw new InvalidComprTException(cpr);
 			}
 			osb.e2 = OptExprWrapper.Load(br);
