@@ -28,10 +28,9 @@ namespace StmParser
 
 		internal void Calc(ExecutingContext ec)
 		{
-			var t = this;
 			// Both coordinates go through NumToInt, so a fractional or out-of-range value is
 			// handled there before reaching the native call.
-			SetCursorPos(t.NumToInt(x.res), t.NumToInt(y.res));
+			SetCursorPos(NumToInt(x.res), NumToInt(y.res));
 		}
 
 		public OperMousePos(StmBlock sb, string[] par)
@@ -68,7 +67,7 @@ namespace StmParser
 		{
 			// Delegate order matters: the x and y inputs must compute their res before Calc reads
 			// them.
-			return (x.GetCalc() + y.GetCalc() + Calc) as Action<ExecutingContext>;
+			return x.GetCalc() + y.GetCalc() + Calc;
 		}
 	}
 
@@ -92,8 +91,7 @@ namespace StmParser
 
 		internal void Calc(ExecutingContext ec)
 		{
-			var t = this;
-			int kk = t.NumToInt(this.kk.res);
+			int kk = NumToInt(this.kk.res);
 			// Virtual key codes fit in a byte; 0 and 255 are rejected so the byte cast never
 			// wraps.
 			if (kk < 1 || kk > 254) throw new InvalidKeyCodeException(scr, kk);
@@ -131,7 +129,7 @@ namespace StmParser
 		public override Action<ExecutingContext> GetCalc()
 		{
 			// The key code input is evaluated first so Calc sees its current value.
-			return (kk.GetCalc() + Calc) as Action<ExecutingContext>;
+			return kk.GetCalc() + Calc;
 		}
 	}
 
@@ -156,8 +154,7 @@ namespace StmParser
 
 		internal void Calc(ExecutingContext ec)
 		{
-			var t = this;
-			int kk = t.NumToInt(this.kk.res);
+			int kk = NumToInt(this.kk.res);
 			if (kk < 1 || kk > 254) throw new InvalidKeyCodeException(scr, kk);
 			// The low bit of the GetKeyState result is the toggle flag, for example on for Caps
 			// Lock.
@@ -193,7 +190,7 @@ namespace StmParser
 
 		public override Action<ExecutingContext> GetCalc()
 		{
-			return (kk.GetCalc() + Calc) as Action<ExecutingContext>;
+			return kk.GetCalc() + Calc;
 		}
 	}
 

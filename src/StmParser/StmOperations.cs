@@ -61,7 +61,7 @@ namespace StmParser
 		public override Action<ExecutingContext> GetCalc()
 		{
 			// The label input must be evaluated before Calc resolves the target block.
-			return (CalledBlock.GetCalc() + Calc) as Action<ExecutingContext>;
+			return CalledBlock.GetCalc() + Calc;
 		}
 	}
 
@@ -84,9 +84,8 @@ namespace StmParser
 		/// </summary>
 		internal void Calc(ExecutingContext ec)
 		{
-			var t = this;
 			object o1 = e1.Calc(ec.nvs, ec.svs), o2 = e2.Calc(ec.nvs, ec.svs);
-			ec.next = (t.comp_obj(o1, o2) ? CalledBlock1 : CalledBlock2).GetBlock(ec);
+			ec.next = (comp_obj(o1, o2) ? CalledBlock1 : CalledBlock2).GetBlock(ec);
 		}
 
 		/// <summary>
@@ -95,8 +94,7 @@ namespace StmParser
 		/// </summary>
 		public override StmBase Optimize(Dictionary<string, double> nvs, Dictionary<string, string> svs, List<string> ovs)
 		{
-			StmBase ret = null;
-			return ret;
+			return null;
 		}
 
 		public OperJumpIf(StmBlock sb, string[] par)
@@ -200,7 +198,7 @@ namespace StmParser
 
 		public override Action<ExecutingContext> GetCalc()
 		{
-			return (CalledBlock1.GetCalc() + CalledBlock2.GetCalc() + Calc) as Action<ExecutingContext>;
+			return CalledBlock1.GetCalc() + CalledBlock2.GetCalc() + Calc;
 		}
 	}
 
@@ -279,7 +277,7 @@ namespace StmParser
 
 		public override Action<ExecutingContext> GetCalc()
 		{
-			return (CalledBlock.GetCalc() + Calc) as Action<ExecutingContext>;
+			return CalledBlock.GetCalc() + Calc;
 		}
 	}
 
@@ -303,12 +301,11 @@ namespace StmParser
 
 		internal void Calc(ExecutingContext ec)
 		{
-			var t = this;
 			// The push comes before the operands are evaluated, so an exception during evaluation
 			// leaves an extra entry on the return stack.
 			ec.Push(next);
 			object o1 = e1.Calc(ec.nvs, ec.svs), o2 = e2.Calc(ec.nvs, ec.svs);
-			ec.next = (t.comp_obj(o1, o2) ? CalledBlock1 : CalledBlock2).GetBlock(ec);
+			ec.next = (comp_obj(o1, o2) ? CalledBlock1 : CalledBlock2).GetBlock(ec);
 		}
 
 		public StmBlock next;
@@ -428,7 +425,7 @@ namespace StmParser
 
 		public override Action<ExecutingContext> GetCalc()
 		{
-			return (CalledBlock1.GetCalc() + CalledBlock2.GetCalc() + Calc) as Action<ExecutingContext>;
+			return CalledBlock1.GetCalc() + CalledBlock2.GetCalc() + Calc;
 		}
 	}
 
@@ -556,7 +553,7 @@ namespace StmParser
 
 		public override Action<ExecutingContext> GetCalc()
 		{
-			return (l.GetCalc() + Calc) as Action<ExecutingContext>;
+			return l.GetCalc() + Calc;
 		}
 	}
 
@@ -644,7 +641,7 @@ namespace StmParser
 
 		public override Action<ExecutingContext> GetCalc()
 		{
-			return (otp.GetCalc() + Calc) as Action<ExecutingContext>;
+			return otp.GetCalc() + Calc;
 		}
 	}
 
