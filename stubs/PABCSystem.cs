@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
 using System.Threading;
 
 namespace PABCSystem
@@ -11,31 +10,6 @@ namespace PABCSystem
 	public static class PABCSystem
 	{
 		static Random rnd = new Random();
-
-		public static bool abs(string a, string b)
-		{
-			return string.CompareOrdinal(a, b) < 0;
-		}
-
-		public static bool abt(string a, string b)
-		{
-			return string.CompareOrdinal(a, b) > 0;
-		}
-
-		public static bool abs(BigInteger a, BigInteger b)
-		{
-			return a < b;
-		}
-
-		public static bool abt(BigInteger a, BigInteger b)
-		{
-			return a > b;
-		}
-
-		public static string abq(string s, int n)
-		{
-			return s + n.ToString();
-		}
 
 		public static void Halt()
 		{
@@ -50,19 +24,6 @@ namespace PABCSystem
 		public static double Random()
 		{
 			return rnd.NextDouble();
-		}
-	}
-}
-
-namespace PABCSystem_implementation______
-{
-	public static class PABCSystem_implementation______
-	{
-		public static string Remove(string s, string[] parts)
-		{
-			foreach (var p in parts)
-				s = s.Replace(p, "");
-			return s;
 		}
 
 		public static IEnumerable<Tuple<int, T>> Numerate<T>(IEnumerable<T> a, int from)

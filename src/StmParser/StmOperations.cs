@@ -155,10 +155,10 @@ namespace StmParser
 						ret = StmBase.ObjToStr(o1) == StmBase.ObjToStr(o2);
 						break;
 					case ComprT.less:
-						ret = PABCSystem.PABCSystem.abs(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2));
+						ret = string.CompareOrdinal(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2)) < 0;
 						break;
 					case ComprT.more:
-						ret = PABCSystem.PABCSystem.abt(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2));
+						ret = string.CompareOrdinal(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2)) > 0;
 						break;
 				}
 			}
@@ -252,7 +252,7 @@ namespace StmParser
 			CalledBlock.Save(bw); // Block To Call
 			// The return block is stored by its position in the script's block list, and Load
 			// indexes the loaded array with it. First throws when next is missing from that list.
-			bw.Write(PABCSystem_implementation______.PABCSystem_implementation______.Numerate(bl.scr.sbs.Values, 0).First(a => a.Item2 == next).Item1);
+			bw.Write(PABCSystem.PABCSystem.Numerate(bl.scr.sbs.Values, 0).First(a => a.Item2 == next).Item1);
 		}
 
 		public static OperStmBase Load(BinaryReader br, StmBlock[] sbs)
@@ -375,10 +375,10 @@ namespace StmParser
 						ret = StmBase.ObjToStr(o1) == StmBase.ObjToStr(o2);
 						break;
 					case ComprT.less:
-						ret = PABCSystem.PABCSystem.abs(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2));
+						ret = string.CompareOrdinal(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2)) < 0;
 						break;
 					case ComprT.more:
-						ret = PABCSystem.PABCSystem.abt(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2));
+						ret = string.CompareOrdinal(StmBase.ObjToStr(o1), StmBase.ObjToStr(o2)) > 0;
 						break;
 				}
 			}
@@ -395,7 +395,7 @@ namespace StmParser
 			e2.Save(bw);
 			CalledBlock1.Save(bw);
 			CalledBlock2.Save(bw);
-			bw.Write(PABCSystem_implementation______.PABCSystem_implementation______.Numerate(bl.scr.sbs.Values, 0).First(a => a.Item2 == next).Item1);
+			bw.Write(PABCSystem.PABCSystem.Numerate(bl.scr.sbs.Values, 0).First(a => a.Item2 == next).Item1);
 		}
 
 		public static OperStmBase Load(BinaryReader br, StmBlock[] sbs)
@@ -523,7 +523,7 @@ namespace StmParser
 			BigInteger i = new BigInteger(ard);
 			// Only 0 through int.MaxValue milliseconds are allowed, so the int cast below cannot
 			// overflow.
-			if (PABCSystem.PABCSystem.abs(i, 0) || PABCSystem.PABCSystem.abt(i, int.MaxValue))
+			if (i < 0 || i > int.MaxValue)
 				throw new InvalidSleepLengthException(ec.scr, i);
 			PABCSystem.PABCSystem.Sleep((int)i);
 		}

@@ -55,7 +55,7 @@ namespace StmParser_implementation______
 				fs.Position = 0;
 				sr = new StreamReader(fs);
 				string text = sr.ReadToEnd();
-				string[] ln = PABCSystem_implementation______.PABCSystem_implementation______.Remove(text, new string[] { "\r" }).Split(new char[] { '\n' });
+				string[] ln = text.Replace("\r", "").Split(new char[] { '\n' });
 				sr.Close();
 				StmBlock pred_bl = new StmBlock(scr);
 				// A file's first block is keyed by the file name plus "#"; labelled blocks use the
@@ -101,7 +101,7 @@ namespace StmParser_implementation______
 							pred_bl = new StmBlock(scr);
 							ICallOper cop2 = (ICallOper)cop;
 							cop2.JumpBl = pred_bl;
-							fnm = PABCSystem.PABCSystem.abq(fn + "#%", loop_counter);
+							fnm = fn + "#%" + loop_counter;
 							loop_counter++;
 						}
 						else if (cop is IJumpOper)
