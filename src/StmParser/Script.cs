@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-using StmParser_implementation______;
-
 namespace StmParser
 {
 	#region Script

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 
 using StmParser;
-using StmParser_implementation______;
 using Xunit;
 
 namespace StmParser.Tests

@@ -13,7 +13,7 @@ using Action = System.Action;
 
 #region Script
 
-namespace StmParser_implementation______
+namespace StmParser
 {
 	public class LoadFileRef
 	{
@@ -67,7 +67,7 @@ namespace StmParser_implementation______
 				{
 					// Blank lines are skipped, so an empty line never ends a block.
 					if (line == "") continue;
-					string opname = StmParser_implementation______.SmartSplit(line, ' ', 2)[0];
+					string opname = StrUtils.SmartSplit(line, ' ', 2)[0];
 					if (opname.StartsWith("#"))
 					{
 						if (opname.Contains("%")) throw new InvalidLabelCharactersException(pred_bl, opname, '%');
@@ -90,7 +90,7 @@ namespace StmParser_implementation______
 					}
 					else if (opname != "" && !add_last_to_sbs)
 					{
-						var cop = StmBase.FromString(pred_bl, opname, StmParser_implementation______.SmartSplit(line, ' ', -1));
+						var cop = StmBase.FromString(pred_bl, opname, StrUtils.SmartSplit(line, ' ', -1));
 						pred_bl.stms.Add(cop);
 						// A call ends its block, and the new block becomes the return point under
 						// a generated "%" key; labels may not contain "%", so the keys cannot

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 
-namespace StmParser_implementation______
+namespace StmParser
 {
-	public static class StmParser_implementation______
+	public static class StrUtils
 	{
 		/// <summary>
 		/// Splits s at ch like string.Split, but never inside "double quotes" or (parentheses);
