@@ -61,7 +61,7 @@ namespace StmParser
 				// A file's first block is keyed by the file name plus "#"; labelled blocks use the
 				// file name plus the label.
 				string fnm = fn + "#";
-				int loop_counter = 0;
+				int call_counter = 0;
 				bool add_last_to_sbs = false;
 				foreach (string line in ln)
 				{
@@ -99,10 +99,9 @@ namespace StmParser
 						{
 							scr.sbs.Add(fnm, pred_bl); pred_bl.fname = fn; pred_bl.Seal();
 							pred_bl = new StmBlock(scr);
-							ICallOper cop2 = (ICallOper)cop;
-							cop2.JumpBl = pred_bl;
-							fnm = fn + "#%" + loop_counter;
-							loop_counter++;
+							((ICallOper)cop).JumpBl = pred_bl;
+							fnm = fn + "#%" + call_counter;
+							call_counter++;
 						}
 						else if (cop is IJumpOper)
 							add_last_to_sbs = true;
